@@ -144,7 +144,7 @@ namespace RenreRio
             {
                 var allLines = File.ReadAllLines(_logFile);
                 var start = Math.Max(0, allLines.Length - lines);
-                return string.Join("\n", allLines[start..]);
+                return string.Join("\n", allLines.Skip(start));
             }
             catch { return "读取日志失败"; }
         }
