@@ -62,11 +62,16 @@ namespace RenreRio
                 _starting = true;
             }
 
-            // Remove stale stop flag
-            if (File.Exists(_stopFlag)) File.Delete(_stopFlag);
-
             try
             {
+                // Remove stale stop flag
+                if (File.Exists(_stopFlag)) File.Delete(_stopFlag);
+
+                // Release the handle and exit watch of a guardian that exited without Stop
+                _statusTimer?.Dispose();
+                _process?.Dispose();
+                _process = null;
+
                 var si = new ProcessStartInfo
                 {
                     FileName = _guardianExe,
@@ -108,6 +113,7 @@ namespace RenreRio
 
             if (_process == null || _process.HasExited)
             {
+                _process?.Dispose();
                 _process = null;
                 StatusChanged?.Invoke("stopped");
                 return;

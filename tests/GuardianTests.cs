@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace RenreRio.Tests;
 
 public class GuardianTests
@@ -18,6 +20,45 @@ public class GuardianTests
         Assert.Contains("收到停止标记", guardian.GetLastLog()); // exited by itself, not killed
         Assert.Equal("stopped", statuses.Last());
         Assert.False(guardian.IsRunning);
+    }
+
+    [Fact]
+    public void StaleStopFlagThatCannotBeDeletedGivesErrorAndLaterStartStillWorks()
+    {
+        var statuses = new List<string>();
+        using var guardian = new GuardianManager();
+        guardian.StatusChanged += statuses.Add;
+        var flag = Path.Combine(Ui.Dir, "stop.flag");
+        File.WriteAllText(flag, "");
+        void Chattr(string mode) => Process.Start("chattr", $"{mode} \"{flag}\"")!.WaitForExit();
+        Chattr("+i"); // immutable: even root may not delete it
+        try
+        {
+            Assert.False(guardian.Start());
+            Assert.Equal(new[] { "error" }, statuses);
+        }
+        finally { Chattr("-i"); }
+        Assert.True(guardian.Start());
+        guardian.Stop();
+    }
+
+    [Fact]
+    public async Task StartAgainAfterGuardianExitedLeavesOneExitWatch()
+    {
+        var statuses = new List<string>();
+        using var guardian = new GuardianManager();
+        guardian.StatusChanged += s => { lock (statuses) statuses.Add(s); };
+        var flag = Path.Combine(Ui.Dir, "stop.flag");
+        for (var run = 0; run < 2; run++)
+        {
+            Assert.True(guardian.Start());
+            File.WriteAllText(flag, "");
+            await Ui.Until(() => !guardian.IsRunning);
+        }
+        lock (statuses) statuses.Clear();
+        await Task.Delay(10500); // the exit watch looks every 10 s
+        Assert.Equal(new[] { "stopped" }, statuses);
+        guardian.Stop();
     }
 
     [Fact]
